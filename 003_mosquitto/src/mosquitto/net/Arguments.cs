@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+
+namespace mosquitto.net
+{
+    public class Arguments
+    {
+        public const int DefaultKeepAlive = 60;
+        public const int DefaultPort = 1883;
+        public const string DefaultHost = "localhost";
+        public const string DefaultUsername = "";
+        public const string DefaultPassword = null;
+        public const bool DefaultDebug = false;
+        public const bool DefaultClean = true;
+        public const Qos DefaultQos = Qos.Once;
+        private Dictionary<string, Action<string, string>> _handlers;
+        private readonly int _processId;
+
+        public Arguments(Uri uri, int processId)
+        {
+            _processId = processId;
+            KeepAlive = DefaultKeepAlive;
+            Username = null;
+            Password = null;
+            Qos = Qos.Once;
+            Debug = false;
+            Clean = true;
+
+            // The port comes only from the URI. For a scheme Uri does not know and no explicit
+            // port, it is -1.
+            Port = uri.Port;
+            Host = uri.Host;
+            // Removes the leading slash from the path, so a bare "/" gives an empty topic.
+            Topic = uri.LocalPath.Substring(1);
+            // The default id is derived from the process id, e.g. "mosq_sub_42". The id and prefix
+            // keys override it, and the later key wins.
+            Id = string.Format("mosq_sub_{0}", _processId);
+
+            var ull = uri.Query;
+
+            if (!string.IsNullOrEmpty(ull))
+            {
+                // Strips the leading '?'. Unknown keys are ignored, and a malformed number or
+                // boolean makes Parse throw.
+                ull = ull.Remove(0, 1);
+                var args = ull.Split(new[] {'&'});
+                string[] bits;
+                foreach (var arg in args)
+                {
+                    bits = arg.Split(new[] {'='});
+                    if (Handlers.ContainsKey(bits[0]))
+                    {
+                        Handlers[bits[0]](bits[0], bits[1]);
+                    }
+                }
+            }
+        }
+
+        public int KeepAlive { get; private set; }
+
+        public string Username { get; private set; }
+
+        public string Password { get; private set; }
+
+        public Qos Qos { get; private set; }
+
+        public bool Debug { get; private set; }
+
+        public bool Clean { get; private set; }
+
+        public int Port { get; private set; }
+
+        public string Topic { get; private set; }
+
+        public string Host { get; private set; }
+
+        /// <summary>
+        /// Built on first use. Keys are matched case-sensitively.
+        /// </summary>
+        private Dictionary<string, Action<string, string>> Handlers
+        {
+            get
+            {
+                return _handlers ?? (_handlers = new Dictionary<string, Action<string, string>>
+                                                     {
+                                                         {"keepalive", (key, value) => KeepAlive = int.Parse(value)},
+                                                         {"username", (key, value) => Username = value},
+                                                         {"password", (key, value) => Password = value},
+                                                         {"qos", (key, value) => Qos = (Qos) int.Parse(value)},
+                                                         {"debug", (key, value) => Debug = bool.Parse(value)},
+                                                         {"clean", (key, value) => Clean = bool.Parse(value)},
+                                                         {"id", (key, value) => Id = value},
+                                                         {"prefix", (key, value) => Id = string.Format("{0}_{1}", value, _processId)}
+                                                     });
+            }
+        }
+        public string Id{ get; private set; }
+    }
+}
