@@ -34,7 +34,7 @@ namespace mosquitto.net.subscribe_client
             Console.WriteLine(mqtt.Version);
             if (_arguments.Debug)
             {
-                mqtt.InitialiseLog(LogPriority.All, LogDestination.StdOut);
+                mqtt.InitialiseLog(LogPriority.All, LogDestination.MosqLogStdout);
             }
 
             if (!string.IsNullOrEmpty(_arguments.Username))
