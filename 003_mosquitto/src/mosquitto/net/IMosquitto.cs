@@ -23,7 +23,7 @@ namespace mosquitto.net
 
     /// <summary>
     /// These reuse the values 4 and 8 of Warning and Error but go in a separate argument of
-    /// mosquitto_log_init, so the two enums must not be mixed.
+    /// InitialiseLog, so the two enums must not be mixed.
     /// </summary>
     [Flags]
     public enum LogDestination
@@ -198,12 +198,11 @@ namespace mosquitto.net
         public static extern void mosquitto_lib_version([Out] [MarshalAs(UnmanagedType.I4)]out int major, [Out] [MarshalAs(UnmanagedType.I4)] out int minor, [Out] [MarshalAs(UnmanagedType.I4)]out int revision);
 
         [DllImport("libmosquitto.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, ExactSpelling = true)]
-        [return: MarshalAs(UnmanagedType.I4)]
-        public static extern int mosquitto_log_init([In] IntPtr mosq, [In] [MarshalAs(UnmanagedType.I4)] int priorities, [In] [MarshalAs(UnmanagedType.I4)] int destinations);
+        public static extern void mosquitto_log_callback_set([In] IntPtr mosq, [In] LogCallback on_log);
 
         [DllImport("libmosquitto.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, ExactSpelling = true)]
         [return: MarshalAs(UnmanagedType.I4)]
-        public static extern int mosquitto_loop([In] IntPtr mosq, [In] [MarshalAs(UnmanagedType.I4)] int timeout);
+        public static extern int mosquitto_loop([In] IntPtr mosq, [In] [MarshalAs(UnmanagedType.I4)] int timeout, [In] [MarshalAs(UnmanagedType.I4)] int max_packets);
 
         [DllImport("libmosquitto.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, ExactSpelling = true)]
         [return: MarshalAs(UnmanagedType.I4)]
@@ -272,11 +271,17 @@ namespace mosquitto.net
         /// </summary>
         [DllImport("libmosquitto.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true)]
         [return: MarshalAs(UnmanagedType.I4)]
-        public static extern int mosquitto_will_set([In] IntPtr mosq, [In] [MarshalAs(UnmanagedType.I1)] bool will, [In] [MarshalAs(UnmanagedType.LPStr)] string topic, [In] UInt32 payloadlen, [In] Byte[] payload, [In] [MarshalAs(UnmanagedType.I4)] Int32 qos, [In] [MarshalAs(UnmanagedType.I1)] bool retain);
+        public static extern int mosquitto_will_set([In] IntPtr mosq, [In] [MarshalAs(UnmanagedType.LPStr)] string topic, [In] UInt32 payloadlen, [In] Byte[] payload, [In] [MarshalAs(UnmanagedType.I4)] Int32 qos, [In] [MarshalAs(UnmanagedType.I1)] bool retain);
 
         [DllImport("libmosquitto.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, ExactSpelling = true)]
         [return: MarshalAs(UnmanagedType.I4)]
-        public static extern int mosquitto_errno();
+        public static extern int mosquitto_will_clear([In] IntPtr mosq);
+
+        /// <summary>
+        /// For MOSQ_ERR_ERRNO the text is the system's message for the current errno.
+        /// </summary>
+        [DllImport("libmosquitto.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode, ExactSpelling = true)]
+        public static extern IntPtr mosquitto_strerror([In] [MarshalAs(UnmanagedType.I4)] int mosq_errno);
     }
 
     /// <summary>
@@ -293,13 +298,16 @@ namespace mosquitto.net
     public delegate void MessageCallback(IntPtr mosquitto, IntPtr cookie, IntPtr message);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate void SubscribeCallback(IntPtr mosquitto, IntPtr cookie, ushort mid, int qosCount, byte[] grantedQos);
+    public delegate void SubscribeCallback(IntPtr mosquitto, IntPtr cookie, ushort mid, int qosCount, IntPtr grantedQos);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void UnsubscribeCallback(IntPtr mosquitto, IntPtr cookie, ushort mid);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void PublishCallback(IntPtr mosquitto, IntPtr cookie, ushort mid);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void LogCallback(IntPtr mosquitto, IntPtr cookie, int level, IntPtr str);
 
     
     #endregion

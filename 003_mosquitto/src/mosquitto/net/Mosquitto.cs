@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reactive.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -30,6 +31,9 @@ namespace mosquitto.net
         private static readonly PublishCallback PublishCallback;
         private static readonly DisconnectCallback DisconnectCallback;
         private static readonly ConnectCallback ConnectCallback;
+        private static readonly LogCallback LogCallback;
+        private LogPriority _logPriorities;
+        private LogDestination _logDestination;
         private IObservable<Message> _observable;
         private Task _task;
         private bool _disposed;
@@ -48,6 +52,7 @@ namespace mosquitto.net
             PublishCallback = OnPublishCallback;
             DisconnectCallback = OnDisconnectCallback;
             ConnectCallback = OnConnectCallback;
+            LogCallback = OnLogCallback;
             libmosquitto.mosquitto_lib_init();
         }
 
@@ -96,7 +101,7 @@ namespace mosquitto.net
         private void Poll()
         {
             // A negative timeout makes the library use its default wait inside mosquitto_loop.
-            var rt = (ReturnCode) libmosquitto.mosquitto_loop(_handle, -1);
+            var rt = (ReturnCode) libmosquitto.mosquitto_loop(_handle, -1, 1);
             // NoConnection is ignored, so the loop can keep polling quietly before Connect or
             // after Disconnect. Any other failure gets exactly one reconnect attempt.
             if (rt != ReturnCode.Code.Success && rt != ReturnCode.Code.NoConnection)
@@ -331,14 +336,27 @@ namespace mosquitto.net
             }
         }
 
+        /// <summary>
+        /// Log lines whose level is among the priorities are written to the destination streams.
+        /// </summary>
         public ReturnCode InitialiseLog(LogPriority priorities, LogDestination destination)
         {
-            return (ReturnCode) libmosquitto.mosquitto_log_init(_handle, (int) priorities, (int) destination);
+            _logPriorities = priorities;
+            _logDestination = destination;
+            libmosquitto.mosquitto_log_callback_set(_handle, LogCallback);
+            return ReturnCode.Code.Success;
         }
 
+        /// <summary>
+        /// With will false the will is cleared and the other arguments are ignored.
+        /// </summary>
         public ReturnCode SetWill(bool will, string topic, uint payloadlen, byte[] payload, Qos qos, bool retain)
         {
-            return (ReturnCode) libmosquitto.mosquitto_will_set(_handle, will, topic, payloadlen, payload, (int) qos,
+            if (!will)
+            {
+                return (ReturnCode) libmosquitto.mosquitto_will_clear(_handle);
+            }
+            return (ReturnCode) libmosquitto.mosquitto_will_set(_handle, topic, payloadlen, payload, (int) qos,
                                                                 retain);
         }
 
@@ -537,13 +555,35 @@ namespace mosquitto.net
             }
         }
 
+        /// <summary>
+        /// grantedQos points at qosCount native ints, one for each topic of the subscribe.
+        /// </summary>
         private static void OnSubscribeCallback(IntPtr mosquitto, IntPtr cookie, ushort mid, int qosCount,
-                                                byte[] grantedQos)
+                                                IntPtr grantedQos)
         {
             var instance = Convert(cookie);
             if (instance != null)
             {
-                instance._onSubscribe(instance, mid, grantedQos);
+                var granted = new int[qosCount];
+                Marshal.Copy(grantedQos, granted, 0, qosCount);
+                instance._onSubscribe(instance, mid, granted.Select(q => (byte) q).ToArray());
+            }
+        }
+
+        private static void OnLogCallback(IntPtr mosquitto, IntPtr cookie, int level, IntPtr str)
+        {
+            var instance = Convert(cookie);
+            if (instance != null && ((int) instance._logPriorities & level) != 0)
+            {
+                var line = Marshal.PtrToStringAnsi(str);
+                if ((instance._logDestination & LogDestination.MosqLogStdout) != 0)
+                {
+                    Console.Out.WriteLine(line);
+                }
+                if ((instance._logDestination & LogDestination.MosqLogStderr) != 0)
+                {
+                    Console.Error.WriteLine(line);
+                }
             }
         }
 
@@ -600,8 +640,9 @@ namespace mosquitto.net
         }
 
         /// <summary>
-        /// Runs at most once. The token and task are disposed only on an explicit Dispose, not from
-        /// the finalizer. The GCHandle is freed and the native handle destroyed on either path.
+        /// Runs at most once. The token and a finished task are disposed only on an explicit Dispose,
+        /// not from the finalizer; a task that Start never ran cannot be disposed. The GCHandle is
+        /// freed and the native handle destroyed on either path.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -611,7 +652,10 @@ namespace mosquitto.net
                 if (disposing)
                 {
                     _token.Dispose();
-                    _task.Dispose();
+                    if (_task.IsCompleted)
+                    {
+                        _task.Dispose();
+                    }
                 }
                 _this.Free();
                 libmosquitto.mosquitto_destroy(_handle);

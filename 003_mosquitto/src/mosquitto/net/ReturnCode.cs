@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Runtime.InteropServices;
 
 namespace mosquitto.net
 {
@@ -56,9 +57,7 @@ namespace mosquitto.net
                 if (value == Code.ErrorNo)
                 {
                     LastError = true;
-                    var errorCode = libmosquitto.mosquitto_errno();
-
-                    LastErrorDescription = new Win32Exception(errorCode).Message;
+                    LastErrorDescription = Marshal.PtrToStringAnsi(libmosquitto.mosquitto_strerror((int) value));
                 }
             }
         }
