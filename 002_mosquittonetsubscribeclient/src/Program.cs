@@ -62,6 +62,7 @@ namespace mosquitto.net.subscribe_client
                 mqtt.OnMessage += mqtt_OnMessage;
                 Subscribe(mqtt, _arguments);
                 Console.ReadKey();
+                mqtt.Dispose();
             }
              
         }
