@@ -132,7 +132,7 @@ namespace Module1.ViewModels {
             // Matches both levels under bytes, e.g. "per second/received".
             const string sys = "$SYS/broker/bytes/+/+";
             if (connected) {
-                var bms = _mqtt.Subscribe(sys, Qos.AtMostOnce);
+                var bms = _mqtt.Subscribe(sys, Qos.Once);
                 _subscriptions.AddRange(new[] {
                     bms.Where(m => m.Topic == "$SYS/broker/bytes/per second/received")
                             .Subscribe(m => {
@@ -151,7 +151,7 @@ namespace Module1.ViewModels {
                 // aggregator.
                 _subscriptions.Add(bms.Subscribe(m => { _aggregator.GetEvent<MqttMessageReceived>().Publish(m); }));
 
-                bms = _mqtt.Subscribe("$SYS/broker/messages/+/+", Qos.AtMostOnce);
+                bms = _mqtt.Subscribe("$SYS/broker/messages/+/+", Qos.Once);
                 _subscriptions.AddRange(new[] {
                     bms.Where(m => m.Topic == "$SYS/broker/messages/per second/received")
                             .Subscribe(m => {
@@ -167,7 +167,7 @@ namespace Module1.ViewModels {
 
                 // Single-level wildcard: covers inflight, sent and received, but not the two-level
                 // topics above.
-                bms = _mqtt.Subscribe("$SYS/broker/messages/+", Qos.AtMostOnce);
+                bms = _mqtt.Subscribe("$SYS/broker/messages/+", Qos.Once);
                 _subscriptions.Add(bms.Where(m => m.Topic == "$SYS/broker/messages/inflight")
                                .Subscribe(m => {
                                               MsgInFlight = Double.Parse(Message.ToAscii(m.Payload));
@@ -187,7 +187,7 @@ namespace Module1.ViewModels {
                                           }));
                 _subscriptions.Add(bms.Subscribe(m => { _aggregator.GetEvent<MqttMessageReceived>().Publish(m); }));
 
-                bms = _mqtt.Subscribe("$SYS/broker/clients/+", Qos.AtMostOnce);
+                bms = _mqtt.Subscribe("$SYS/broker/clients/+", Qos.Once);
                 _subscriptions.Add(bms.Where(m => m.Topic == "$SYS/broker/clients/active")
                                .Subscribe(m => {
                                               ActiveClients = Int32.Parse(Message.ToAscii(m.Payload));

@@ -13,7 +13,7 @@ namespace Module1.ViewModels {
     internal class PublishViewModel : NotificationObject {
         public PublishViewModel() {
             PublishCommand = new DelegateCommand(Publish, () => CanPublish);
-            Qos = Qos.AtMostOnce;
+            Qos = Qos.Once;
             CanPublish = false;
         }
         public PublishViewModel(IEventAggregator aggregator, IMosquitto mqtt) : this() {

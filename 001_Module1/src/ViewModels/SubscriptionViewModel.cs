@@ -15,7 +15,7 @@ namespace Module1.ViewModels
 
         public SubscriptionViewModel()
         {
-            this.Messages.Add(new MessageViewModel(new Message {Mid = 1000, Qos = Qos.AtLeastOnce, Payload = new byte[]{(byte)'A', (byte)'B'}}));
+            this.Messages.Add(new MessageViewModel(new Message {Mid = 1000, Qos = Qos.Confirmation, Payload = new byte[]{(byte)'A', (byte)'B'}}));
         }
 
         public SubscriptionViewModel(string topic, bool canUnsubscribe = true)
