@@ -17,9 +17,10 @@ namespace Module1 {
 
         public void Initialize() {
             int pid = System.Diagnostics.Process.GetCurrentProcess().Id;
-            // Each resolve builds a new client whose id is this process id, so two running copies
-            // use different client ids.
-            _container.RegisterType<IMosquitto>(new InjectionFactory((c) => MosquittoFactory.Default(pid.ToString(), false)));
+            // One client for the container, so every view acts on the client that BrokerSelector
+            // connects. Its id is this process id, so two running copies use different client ids.
+            _container.RegisterType<IMosquitto>(new ContainerControlledLifetimeManager(),
+                new InjectionFactory((c) => MosquittoFactory.Default(pid.ToString(), false)));
             // Views are registered as object under their type name so region navigation can
             // resolve them by name.
             _container.RegisterType<object>(typeof(BrokerSelector).Name,
