@@ -1,0 +1,13 @@
+namespace Dashboard {
+    using System.Windows;
+
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application {
+        protected override void OnStartup(StartupEventArgs e) {
+            base.OnStartup(e);
+            new Bootstrapper().Run();
+        }
+    }
+}
