@@ -15,6 +15,7 @@ namespace mosquitto.net.tests
     public sealed class Broker : IDisposable
     {
         private readonly Process _process;
+        private readonly string _config;
 
         public Broker() : this(null)
         {
@@ -29,8 +30,9 @@ namespace mosquitto.net.tests
             var args = "-p " + Port;
             if (config != null)
             {
-                args = "-c " + TempFile(".conf");
-                File.WriteAllText(args.Substring(3), "listener " + Port + " 127.0.0.1\n" + config);
+                _config = TempFile(".conf");
+                args = "-c " + _config;
+                File.WriteAllText(_config, "listener " + Port + " 127.0.0.1\n" + config);
             }
             _process = Process.Start(new ProcessStartInfo("/usr/sbin/mosquitto", args) {UseShellExecute = false, RedirectStandardError = true});
             _process.ErrorDataReceived += (s, e) => { };
@@ -65,6 +67,10 @@ namespace mosquitto.net.tests
         {
             _process.Kill();
             _process.WaitForExit();
+            if (_config != null)
+            {
+                File.Delete(_config);
+            }
         }
     }
 
