@@ -23,10 +23,7 @@ namespace mosquitto.net.tests
 
         internal Broker(string config)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = FreePort();
             var args = "-p " + Port;
             if (config != null)
             {
@@ -41,6 +38,18 @@ namespace mosquitto.net.tests
         }
 
         public int Port { get; private set; }
+
+        /// <summary>
+        /// A loopback port where nothing listens.
+        /// </summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
 
         /// <summary>
         /// A path in the shared temp folder, so that a broker that drops root can read it.

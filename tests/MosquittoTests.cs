@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -157,10 +155,7 @@ namespace mosquitto.net.tests
         [Fact]
         public void ErrorsAreReturnedOrThrownAsMosquittoCodes()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var closedPort = ((IPEndPoint) listener.LocalEndpoint).Port;
-            listener.Stop();
+            var closedPort = Broker.FreePort();
             using (var mqtt = new Mosquitto("lib-refused", true))
             {
                 var rc = mqtt.Connect("127.0.0.1", closedPort, 60);
