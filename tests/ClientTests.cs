@@ -36,11 +36,13 @@ namespace mosquitto.net.tests
             return () => { lock (output) return output.ToString().Contains(text); };
         }
 
-        [Fact]
-        public void PrintsTheMessagesOfItsTopicUntilAKeyIsPressed()
+        [Theory]
+        [InlineData("mqtt://localhost:{0}/client/test?qos=1&debug=true")]
+        [InlineData("localhost:{0}/client/test?qos=1&debug=true")]
+        public void PrintsTheMessagesOfItsTopicUntilAKeyIsPressed(string format)
         {
             var output = new StringBuilder();
-            var uri = string.Format("mqtt://localhost:{0}/client/test?qos=1&debug=true", _broker.Port);
+            var uri = string.Format(format, _broker.Port);
             // Console.ReadKey needs a terminal: script gives the client one.
             var client = Start("script", string.Format("-qfc \"mono {0} '{1}'\" /dev/null", Exe, uri), output);
             try
