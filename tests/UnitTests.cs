@@ -20,6 +20,15 @@ namespace mosquitto.net.tests
             Assert.False(arguments.Debug);
             Assert.True(arguments.Clean);
             Assert.Null(arguments.Username);
+            Assert.Equal(Arguments.DefaultPort, new Arguments(new Uri("mqtt://h/t"), 42).Port);
+        }
+
+        [Fact]
+        public void TheMultiLevelWildcardStaysInTheTopicBeforeTheQuery()
+        {
+            var arguments = new Arguments(new Uri("mqtt://h:1/a/#?qos=1"), 42);
+            Assert.Equal("a/#", arguments.Topic);
+            Assert.Equal(Qos.Confirmation, arguments.Qos);
         }
 
         [Fact]

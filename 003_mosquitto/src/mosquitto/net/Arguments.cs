@@ -26,29 +26,32 @@ namespace mosquitto.net
             Debug = false;
             Clean = true;
 
-            // The port comes only from the URI. For a scheme Uri does not know and no explicit
-            // port, it is -1.
-            Port = uri.Port;
+            // For a scheme Uri does not know and no explicit port, Uri gives -1: the default port
+            // is used then.
+            Port = uri.Port == -1 ? DefaultPort : uri.Port;
             Host = uri.Host;
+            // Uri reads the multi-level wildcard '#' as the start of a fragment, and a query after
+            // it as part of that fragment, so both are taken back from there.
+            var fragment = uri.Fragment.Split(new[] {'?'}, 2);
             // Removes the leading slash from the path, so a bare "/" gives an empty topic.
-            Topic = uri.LocalPath.Substring(1);
+            Topic = (uri.LocalPath + fragment[0]).Substring(1);
             // The default id is derived from the process id, e.g. "mosq_sub_42". The id and prefix
             // keys override it, and the later key wins.
             Id = string.Format("mosq_sub_{0}", _processId);
 
-            var ull = uri.Query;
+            var ull = fragment.Length > 1 ? "?" + fragment[1] : uri.Query;
 
             if (!string.IsNullOrEmpty(ull))
             {
-                // Strips the leading '?'. Unknown keys are ignored, and a malformed number or
-                // boolean makes Parse throw.
+                // Strips the leading '?'. Unknown keys and keys without a value are ignored, and a
+                // malformed number or boolean makes Parse throw.
                 ull = ull.Remove(0, 1);
                 var args = ull.Split(new[] {'&'});
                 string[] bits;
                 foreach (var arg in args)
                 {
                     bits = arg.Split(new[] {'='});
-                    if (Handlers.ContainsKey(bits[0]))
+                    if (bits.Length > 1 && Handlers.ContainsKey(bits[0]))
                     {
                         Handlers[bits[0]](bits[0], bits[1]);
                     }
