@@ -134,11 +134,14 @@ namespace mosquitto.net.tests
         {
             var before = false;
             var after = false;
-            _active.Enqueue(() => before = true);
+            var first = new ManualResetEventSlim();
+            _active.Enqueue(first.Set);
+            Assert.True(first.Wait(5000));
+            _active.Enqueue(() => { Thread.Sleep(200); before = true; });
             _active.Stop();
+            Assert.True(before);
             _active.Enqueue(() => after = true);
             Thread.Sleep(300);
-            Assert.True(before);
             Assert.False(after);
         }
     }

@@ -14,6 +14,7 @@ namespace System.Threading
         private readonly BlockingCollection<Task> _blockingCollection = new BlockingCollection<Task>();
         private readonly string _name = string.Empty;
         private Task _task;
+        private readonly ManualResetEventSlim _stopped = new ManualResetEventSlim();
         private TaskFactory _factory = new TaskFactory();
 
 
@@ -71,6 +72,10 @@ namespace System.Threading
                                             // scheduled at once.
                                             acedent.ContinueWith(recursive);
                                         }
+                                        else
+                                        {
+                                            _stopped.Set();
+                                        }
                                     }
                                 }
                             };
@@ -100,14 +105,16 @@ namespace System.Threading
 
         public void Start()
         {
+            _stopped.Reset();
             TaskAction();
         }
 
         public void Stop()
         {
-            // The null marker stops processing once the tasks queued before it have run.
+            // The null marker stops processing once the tasks queued before it have run. _task is
+            // only the first step of the chain, so the wait is for the step that takes the marker.
             Enqueue((Task) null);
-            _task.Wait();
+            _stopped.Wait();
         }
     }
 }
