@@ -78,9 +78,10 @@ namespace mosquitto.net.tests
                 ushort pubMid1 = 0;
                 Assert.True(publisher.Publish(ref pubMid1, "lib/sub", Encoding.ASCII.GetBytes("one"), Qos.Confirmation, false));
                 Publish(publisher, "lib/sub", "two");
-                Assert.True(Wait.Until(() => { lock (messages) return messages.Count == 2; }));
+                Publish(publisher, "lib/sub", "");
+                Assert.True(Wait.Until(() => { lock (messages) return messages.Count == 3; }));
                 Assert.True(Wait.Until(() => published.Contains(pubMid1)));
-                Assert.Equal(new[] {"lib/sub one Confirmation False", "lib/sub two Once False"},
+                Assert.Equal(new[] {"lib/sub one Confirmation False", "lib/sub two Once False", "lib/sub  Once False"},
                              messages.Select(m => string.Join(" ", m.Topic, Message.ToAscii(m.Payload), m.Qos, m.Retain)));
 
                 Publish(publisher, "lib/retained", "kept", Qos.Confirmation, true);

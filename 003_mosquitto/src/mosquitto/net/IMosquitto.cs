@@ -137,6 +137,10 @@ namespace mosquitto.net
         public IntPtr payload;
         public UInt32 payloadlen;
         public Int32 qos;
+        /// <summary>
+        /// C's bool is one byte.
+        /// </summary>
+        [MarshalAs(UnmanagedType.I1)]
         public bool retain;
     };
 

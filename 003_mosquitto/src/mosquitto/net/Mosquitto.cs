@@ -41,8 +41,7 @@ namespace mosquitto.net
         private CancellationTokenSource _token;
 
         /// <summary>
-        /// Runs once, before any instance exists, so mosquitto_lib_init always precedes the first
-        /// mosquitto_new.
+        /// Runs once, before any instance exists.
         /// </summary>
         static Mosquitto()
         {
@@ -53,7 +52,6 @@ namespace mosquitto.net
             DisconnectCallback = OnDisconnectCallback;
             ConnectCallback = OnConnectCallback;
             LogCallback = OnLogCallback;
-            libmosquitto.mosquitto_lib_init();
         }
 
         /// <summary>
@@ -62,7 +60,12 @@ namespace mosquitto.net
         /// </summary>
         public Mosquitto(string id, bool clean)
         {
-            _libraryRefCounter++;
+            // The first live instance initialises the library, so mosquitto_lib_init precedes its
+            // mosquitto_new, also after the last one cleaned it up.
+            if (Interlocked.Increment(ref _libraryRefCounter) == 1)
+            {
+                libmosquitto.mosquitto_lib_init();
+            }
 
             // A Normal handle keeps this object reachable and gives a stable pointer to use as the
             // native cookie. It must be freed in Dispose, or the instance stays reachable.
@@ -130,6 +133,7 @@ namespace mosquitto.net
         public void Start()
         {
             Stop();
+            _token.Dispose();
             _token = new CancellationTokenSource();
             _task = Task.Factory.StartNew(Loop, TaskCreationOptions.LongRunning);
         }
@@ -443,9 +447,12 @@ namespace mosquitto.net
         public ReturnCode Subscribe(ref ushort mid, string topic, Qos qos)
         {
             var rt = (ReturnCode) libmosquitto.mosquitto_subscribe(_handle, ref mid, topic, (int) qos);
-            if (!_subscriptions.ContainsKey(topic))
+            lock (_subscriptions)
             {
-                _subscriptions.Add(topic, qos);
+                if (!_subscriptions.ContainsKey(topic))
+                {
+                    _subscriptions.Add(topic, qos);
+                }
             }
             return rt;
         }
@@ -456,7 +463,10 @@ namespace mosquitto.net
         public ReturnCode Unsubscribe(ref ushort mid, string sub)
         {
             var rt = (ReturnCode) libmosquitto.mosquitto_unsubscribe(_handle, ref mid, sub);
-            _subscriptions.Remove(sub);
+            lock (_subscriptions)
+            {
+                _subscriptions.Remove(sub);
+            }
             return rt;
         }
 
@@ -621,7 +631,11 @@ namespace mosquitto.net
                                     Topic = m.topic,
                                     Payload = new byte[m.payloadlen],
                                 };
-            Marshal.Copy(m.payload, converted.Payload, 0, (int) m.payloadlen);
+            // An empty payload comes as a null pointer, with nothing to copy.
+            if (m.payloadlen > 0)
+            {
+                Marshal.Copy(m.payload, converted.Payload, 0, (int) m.payloadlen);
+            }
             return converted;
         }
 
@@ -659,7 +673,7 @@ namespace mosquitto.net
                 }
                 _this.Free();
                 libmosquitto.mosquitto_destroy(_handle);
-                if (--_libraryRefCounter == 0)
+                if (Interlocked.Decrement(ref _libraryRefCounter) == 0)
                 {
                     libmosquitto.mosquitto_lib_cleanup();
                 }
@@ -669,25 +683,30 @@ namespace mosquitto.net
 
         /// <summary>
         /// Replays every stored topic with its stored QoS. Message ids from the replay are
-        /// discarded. This runs on the loop thread.
+        /// discarded. This runs on the loop thread, so the list is locked against the caller's
+        /// Subscribe and Unsubscribe.
         /// </summary>
         private void Resubscribe()
         {
             ushort mid;
-            foreach (var sub in _subscriptions)
+            lock (_subscriptions)
             {
-                mid = 0;
-                Subscribe(ref mid, sub.Key, sub.Value);
+                foreach (var sub in _subscriptions)
+                {
+                    mid = 0;
+                    Subscribe(ref mid, sub.Key, sub.Value);
+                }
             }
         }
 
         /// <summary>
-        /// Only a Running task is cancelled and awaited. Because it waits for the loop task, it
-        /// must not be called from a callback running on the loop thread.
+        /// Only a started task that has not finished is cancelled and awaited, also one still
+        /// waiting to run. Because it waits for the loop task, it must not be called from a
+        /// callback running on the loop thread.
         /// </summary>
         private void Stop()
         {
-            if (_task.Status == TaskStatus.Running)
+            if (_task.Status != TaskStatus.Created && !_task.IsCompleted)
             {
                 _token.Cancel();
                 _task.Wait();
