@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Windows;
@@ -136,15 +137,16 @@ namespace Module1.ViewModels {
                 _subscriptions.AddRange(new[] {
                     bms.Where(m => m.Topic == "$SYS/broker/bytes/per second/received")
                             .Subscribe(m => {
-                                      // Payloads are numbers as text; a non-numeric payload makes
-                                      // Parse throw inside the observer.
+                                      // Payloads are numbers as text with a '.' whatever the
+                                      // locale; a non-numeric payload makes Parse throw inside the
+                                      // observer.
                                       BytesReceivedPerSecond =
-                                              Double.Parse(Message.ToAscii(m.Payload));
+                                              Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture);
                                   }),
                     bms.Where(m => m.Topic == "$SYS/broker/bytes/per second/sent")
                             .Subscribe(m => {
                                       BytesSentPerSecond =
-                                              Double.Parse(Message.ToAscii(m.Payload));
+                                              Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture);
                                   })
                 });
                 // Every message on the filter is also forwarded to other modules through the
@@ -156,12 +158,12 @@ namespace Module1.ViewModels {
                     bms.Where(m => m.Topic == "$SYS/broker/messages/per second/received")
                             .Subscribe(m => {
                                       MsgReceivedPerSecond =
-                                              Double.Parse(Message.ToAscii(m.Payload));
+                                              Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture);
                                   }),
                     bms.Where(m => m.Topic == "$SYS/broker/messages/per second/sent")
                             .Subscribe(m => {
                                       MsgSentPerSecond =
-                                              Double.Parse(Message.ToAscii(m.Payload));
+                                              Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture);
                                   })
                 });
 
@@ -170,20 +172,20 @@ namespace Module1.ViewModels {
                 bms = _mqtt.Subscribe("$SYS/broker/messages/+", Qos.Once);
                 _subscriptions.Add(bms.Where(m => m.Topic == "$SYS/broker/messages/inflight")
                                .Subscribe(m => {
-                                              MsgInFlight = Double.Parse(Message.ToAscii(m.Payload));
+                                              MsgInFlight = Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture);
                                           }));
                 _subscriptions.Add(bms.Where(m => m.Topic == "$SYS/broker/messages/sent")
                                .Subscribe(m => {
                                               // Running totals are appended as chart points rather
                                               // than replacing a single value.
                                               AddMessages("MessagesSent", MessagesSent,
-                                                      Double.Parse(Message.ToAscii(m.Payload)));
+                                                      Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture));
                                           }));
                 _subscriptions.Add(bms.Where(m => m.Topic == "$SYS/broker/messages/received")
                                .Subscribe(m => {
                                               AddMessages("MessagesReceived",
                                                       MessagesReceived,
-                                                      Double.Parse(Message.ToAscii(m.Payload)));
+                                                      Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture));
                                           }));
                 _subscriptions.Add(bms.Subscribe(m => { _aggregator.GetEvent<MqttMessageReceived>().Publish(m); }));
 
@@ -197,16 +199,16 @@ namespace Module1.ViewModels {
                                               // Scaled by 1500, e.g. 750 total clients gives 0.5,
                                               // so the gauge reads a fraction of 1500.
                                               TotalClients =
-                                                      Double.Parse(Message.ToAscii(m.Payload)) /
+                                                      Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture) /
                                                       1500.0;
                                           }));
                 _subscriptions.Add(bms.Subscribe(m => {
                     _aggregator.GetEvent<MqttMessageReceived>().Publish(m);
                 }));
             } else {
-                // The list is not cleared after disposing, so the disposed entries stay in it.
                 foreach (var subscription in _subscriptions)
                     subscription.Dispose();
+                _subscriptions.Clear();
                 // Replacing the list zeroes all four per-second meters at once.
                 _perSecondMeters = new List<double> { 0.0, 0.0, 0.0, 0.0 };
                 // An empty name tells bindings that every property may have changed.
