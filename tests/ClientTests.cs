@@ -39,6 +39,7 @@ namespace mosquitto.net.tests
         [Theory]
         [InlineData("mqtt://localhost:{0}/client/test?qos=1&debug=true")]
         [InlineData("localhost:{0}/client/test?qos=1&debug=true")]
+        [InlineData("//localhost:{0}/client/test?qos=1&debug=true")]
         public void PrintsTheMessagesOfItsTopicUntilAKeyIsPressed(string format)
         {
             var output = new StringBuilder();

@@ -20,7 +20,7 @@ namespace mosquitto.net.subscribe_client
             
    
             _arguments = new Arguments(
-                new Uri(args[0].StartsWith("mqtt:")?args[0]:"mqtt://"+args[0]),
+                new Uri(args[0].StartsWith("mqtt:")?args[0]:"mqtt:"+(args[0].StartsWith("//")?"":"//")+args[0]),
                 Process.GetCurrentProcess().Id);
 
             Console.WriteLine("Qos={0}", _arguments.Qos);
