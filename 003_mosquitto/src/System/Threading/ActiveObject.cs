@@ -23,10 +23,10 @@ namespace System.Threading
             _name = name;
         }
 
-        public ActiveObject(string name, TaskScheduler schedular)
+        public ActiveObject(string name, TaskScheduler scheduler)
         {
             _name = name;
-            _factory = new TaskFactory(schedular);
+            _factory = new TaskFactory(scheduler);
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace System.Threading
         private void TaskAction()
         {
             Action<Task> recursive = null;
-            recursive = acedent =>
+            recursive = antecedent =>
                             {
                                 if (_blockingCollection.IsCompleted == false)
                                 {
@@ -68,9 +68,9 @@ namespace System.Threading
                                         if (task != null)
                                         {
                                             task.RunSynchronously();
-                                            // acedent has already completed, so the next step is
+                                            // antecedent has already completed, so the next step is
                                             // scheduled at once.
-                                            acedent.ContinueWith(recursive);
+                                            antecedent.ContinueWith(recursive);
                                         }
                                         else
                                         {

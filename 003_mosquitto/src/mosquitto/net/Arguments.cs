@@ -39,14 +39,14 @@ namespace mosquitto.net
             // keys override it, and the later key wins.
             Id = string.Format("mosq_sub_{0}", _processId);
 
-            var ull = fragment.Length > 1 ? "?" + fragment[1] : uri.Query;
+            var query = fragment.Length > 1 ? "?" + fragment[1] : uri.Query;
 
-            if (!string.IsNullOrEmpty(ull))
+            if (!string.IsNullOrEmpty(query))
             {
                 // Strips the leading '?'. Unknown keys and keys without a value are ignored, and a
                 // malformed number or boolean makes Parse throw.
-                ull = ull.Remove(0, 1);
-                var args = ull.Split(new[] {'&'});
+                query = query.Remove(0, 1);
+                var args = query.Split(new[] {'&'});
                 string[] bits;
                 foreach (var arg in args)
                 {
