@@ -21,10 +21,10 @@ namespace mosquitto.net
             _processId = processId;
             KeepAlive = DefaultKeepAlive;
             Username = null;
-            Password = null;
-            Qos = Qos.Once;
-            Debug = false;
-            Clean = true;
+            Password = DefaultPassword;
+            Qos = DefaultQos;
+            Debug = DefaultDebug;
+            Clean = DefaultClean;
 
             // For a scheme Uri does not know and no explicit port, Uri gives -1: the default port
             // is used then.
