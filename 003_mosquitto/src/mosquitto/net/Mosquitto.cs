@@ -358,20 +358,20 @@ namespace mosquitto.net
         {
             if (!will)
             {
-                return (ReturnCode) libmosquitto.mosquitto_will_clear(_handle);
+                return libmosquitto.mosquitto_will_clear(_handle);
             }
-            return (ReturnCode) libmosquitto.mosquitto_will_set(_handle, topic, payloadlen, payload, (int) qos,
-                                                                retain);
+            return libmosquitto.mosquitto_will_set(_handle, topic, payloadlen, payload, (int) qos,
+                                                   retain);
         }
 
         public ReturnCode SetUserNamePassword(string username, string password)
         {
-            return (ReturnCode) libmosquitto.mosquitto_username_pw_set(_handle, username, password);
+            return libmosquitto.mosquitto_username_pw_set(_handle, username, password);
         }
 
         public ReturnCode Connect(string host, int port, int keepalive)
         {
-            return (ReturnCode) libmosquitto.mosquitto_connect(_handle, host, port, keepalive);
+            return libmosquitto.mosquitto_connect(_handle, host, port, keepalive);
         }
 
         /// <summary>
@@ -388,12 +388,12 @@ namespace mosquitto.net
 
         public ReturnCode Reconnect()
         {
-            return (ReturnCode) libmosquitto.mosquitto_reconnect(_handle);
+            return libmosquitto.mosquitto_reconnect(_handle);
         }
 
         public ReturnCode Disconnect()
         {
-            return (ReturnCode) libmosquitto.mosquitto_disconnect(_handle);
+            return libmosquitto.mosquitto_disconnect(_handle);
         }
 
         public void Dispose()
@@ -435,7 +435,6 @@ namespace mosquitto.net
         public ReturnCode Publish(ref ushort mid, string topic, byte[] payload, Qos qos, bool retain)
         {
             return
-                (ReturnCode)
                 libmosquitto.mosquitto_publish(_handle, ref mid, topic, (uint) payload.Length, payload, (int) qos,
                                                retain);
         }
@@ -644,8 +643,7 @@ namespace mosquitto.net
         /// </summary>
         private static Mosquitto Convert(IntPtr cookie)
         {
-            var cookieInstance = GCHandle.FromIntPtr(cookie).Target;
-            return (Mosquitto) cookieInstance;
+            return (Mosquitto) GCHandle.FromIntPtr(cookie).Target;
         }
 
         ~Mosquitto()

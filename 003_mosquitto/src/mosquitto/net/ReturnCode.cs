@@ -113,7 +113,7 @@ namespace mosquitto.net
             {
                 return LastErrorDescription;
             }
-            return Extensions.Description((Code) Value);
+            return Extensions.Description(Value);
         }
 
         /// <summary>
