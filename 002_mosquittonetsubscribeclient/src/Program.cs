@@ -67,9 +67,9 @@ namespace mosquitto.net.subscribe_client
              
         }
 
-        private static void mqtt_OnError(IMosquitto mqtt, ReturnCode arg2)
+        private static void mqtt_OnError(IMosquitto mqtt, ReturnCode rc)
         {
-            Console.WriteLine("Error {0}", arg2);
+            Console.WriteLine("Error {0}", rc);
 
             // Reconnect reuses the earlier connection settings; the subscription is sent again
             // only when it succeeds.
@@ -92,27 +92,27 @@ namespace mosquitto.net.subscribe_client
             mqtt.Subscribe(ref id, args.Topic, args.Qos);
         }
 
-        private static void mqtt_OnDisconnect(IMosquitto arg1, ReturnCode arg2)
+        private static void mqtt_OnDisconnect(IMosquitto mqtt, ReturnCode rc)
         {
-            Console.WriteLine("Disconnected {0}", arg2);
+            Console.WriteLine("Disconnected {0}", rc);
         }
 
-        private static void mqtt_OnConnection(IMosquitto arg1, ConnectionResult arg2)
+        private static void mqtt_OnConnection(IMosquitto mqtt, ConnectionResult result)
         {
-            Console.WriteLine("Connected {0}", arg2.Description());
+            Console.WriteLine("Connected {0}", result.Description());
         }
 
-        private static void mqtt_OnMessage(IMosquitto arg1, Message arg2)
+        private static void mqtt_OnMessage(IMosquitto mqtt, Message message)
         {
-            Console.WriteLine("# {0}", arg2.Mid);
-            Console.WriteLine("Topic {0}", arg2.Topic);
+            Console.WriteLine("# {0}", message.Mid);
+            Console.WriteLine("Topic {0}", message.Topic);
             // Payload bytes are read as ASCII, so any byte above 127 prints as '?'.
-            Console.WriteLine("Value {0}", Encoding.ASCII.GetString(arg2.Payload));
+            Console.WriteLine("Value {0}", Encoding.ASCII.GetString(message.Payload));
         }
 
-        private static void mqtt_OnSubscribe(IMosquitto arg1, ushort arg2, byte[] arg3)
+        private static void mqtt_OnSubscribe(IMosquitto mqtt, ushort mid, byte[] grantedQos)
         {
-            Console.WriteLine("#Number subs. {0}", arg2);
+            Console.WriteLine("#Number subs. {0}", mid);
         }
     }
 }
