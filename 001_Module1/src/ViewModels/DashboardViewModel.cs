@@ -133,9 +133,9 @@ namespace Module1.ViewModels {
             // Matches both levels under bytes, e.g. "per second/received".
             const string sys = "$SYS/broker/bytes/+/+";
             if (connected) {
-                var bms = _mqtt.Subscribe(sys, Qos.Once);
+                var messages = _mqtt.Subscribe(sys, Qos.Once);
                 _subscriptions.AddRange(new[] {
-                    bms.Where(m => m.Topic == "$SYS/broker/bytes/per second/received")
+                    messages.Where(m => m.Topic == "$SYS/broker/bytes/per second/received")
                             .Subscribe(m => {
                                       // Payloads are numbers as text with a '.' whatever the
                                       // locale; a non-numeric payload makes Parse throw inside the
@@ -143,7 +143,7 @@ namespace Module1.ViewModels {
                                       BytesReceivedPerSecond =
                                               Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture);
                                   }),
-                    bms.Where(m => m.Topic == "$SYS/broker/bytes/per second/sent")
+                    messages.Where(m => m.Topic == "$SYS/broker/bytes/per second/sent")
                             .Subscribe(m => {
                                       BytesSentPerSecond =
                                               Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture);
@@ -151,16 +151,16 @@ namespace Module1.ViewModels {
                 });
                 // Every message on the filter is also forwarded to other modules through the
                 // aggregator.
-                _subscriptions.Add(bms.Subscribe(m => { _aggregator.GetEvent<MqttMessageReceived>().Publish(m); }));
+                _subscriptions.Add(messages.Subscribe(m => { _aggregator.GetEvent<MqttMessageReceived>().Publish(m); }));
 
-                bms = _mqtt.Subscribe("$SYS/broker/messages/+/+", Qos.Once);
+                messages = _mqtt.Subscribe("$SYS/broker/messages/+/+", Qos.Once);
                 _subscriptions.AddRange(new[] {
-                    bms.Where(m => m.Topic == "$SYS/broker/messages/per second/received")
+                    messages.Where(m => m.Topic == "$SYS/broker/messages/per second/received")
                             .Subscribe(m => {
                                       MsgReceivedPerSecond =
                                               Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture);
                                   }),
-                    bms.Where(m => m.Topic == "$SYS/broker/messages/per second/sent")
+                    messages.Where(m => m.Topic == "$SYS/broker/messages/per second/sent")
                             .Subscribe(m => {
                                       MsgSentPerSecond =
                                               Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture);
@@ -169,32 +169,32 @@ namespace Module1.ViewModels {
 
                 // Single-level wildcard: covers inflight, sent and received, but not the two-level
                 // topics above.
-                bms = _mqtt.Subscribe("$SYS/broker/messages/+", Qos.Once);
-                _subscriptions.Add(bms.Where(m => m.Topic == "$SYS/broker/messages/inflight")
+                messages = _mqtt.Subscribe("$SYS/broker/messages/+", Qos.Once);
+                _subscriptions.Add(messages.Where(m => m.Topic == "$SYS/broker/messages/inflight")
                                .Subscribe(m => {
                                               MsgInFlight = Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture);
                                           }));
-                _subscriptions.Add(bms.Where(m => m.Topic == "$SYS/broker/messages/sent")
+                _subscriptions.Add(messages.Where(m => m.Topic == "$SYS/broker/messages/sent")
                                .Subscribe(m => {
                                               // Running totals are appended as chart points rather
                                               // than replacing a single value.
                                               AddMessages("MessagesSent", MessagesSent,
                                                       Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture));
                                           }));
-                _subscriptions.Add(bms.Where(m => m.Topic == "$SYS/broker/messages/received")
+                _subscriptions.Add(messages.Where(m => m.Topic == "$SYS/broker/messages/received")
                                .Subscribe(m => {
                                               AddMessages("MessagesReceived",
                                                       MessagesReceived,
                                                       Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture));
                                           }));
-                _subscriptions.Add(bms.Subscribe(m => { _aggregator.GetEvent<MqttMessageReceived>().Publish(m); }));
+                _subscriptions.Add(messages.Subscribe(m => { _aggregator.GetEvent<MqttMessageReceived>().Publish(m); }));
 
-                bms = _mqtt.Subscribe("$SYS/broker/clients/+", Qos.Once);
-                _subscriptions.Add(bms.Where(m => m.Topic == "$SYS/broker/clients/active")
+                messages = _mqtt.Subscribe("$SYS/broker/clients/+", Qos.Once);
+                _subscriptions.Add(messages.Where(m => m.Topic == "$SYS/broker/clients/active")
                                .Subscribe(m => {
                                               ActiveClients = Int32.Parse(Message.ToAscii(m.Payload));
                                           }));
-                _subscriptions.Add(bms.Where(m => m.Topic == "$SYS/broker/clients/total")
+                _subscriptions.Add(messages.Where(m => m.Topic == "$SYS/broker/clients/total")
                                .Subscribe(m => {
                                               // Scaled by 1500, e.g. 750 total clients gives 0.5,
                                               // so the gauge reads a fraction of 1500.
@@ -202,7 +202,7 @@ namespace Module1.ViewModels {
                                                       Double.Parse(Message.ToAscii(m.Payload), CultureInfo.InvariantCulture) /
                                                       1500.0;
                                           }));
-                _subscriptions.Add(bms.Subscribe(m => {
+                _subscriptions.Add(messages.Subscribe(m => {
                     _aggregator.GetEvent<MqttMessageReceived>().Publish(m);
                 }));
             } else {
@@ -225,8 +225,7 @@ namespace Module1.ViewModels {
                     // Keeps roughly a 12-hour window: once first-to-last span exceeds 12 h, one
                     // oldest point is removed per new point.
                     var timeSpan = collection.Last().Key - collection.First().Key;
-                    double hours = timeSpan.TotalHours;
-                    if (hours > 12) collection.RemoveAt(0);
+                    if (timeSpan.TotalHours > 12) collection.RemoveAt(0);
                 }
                 collection.Add(new KeyValuePair<DateTime, double>(DateTime.Now, value));
                 // The collection property itself is re-raised so the chart refreshes.

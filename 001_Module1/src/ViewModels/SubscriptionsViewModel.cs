@@ -103,18 +103,18 @@ namespace Module1.ViewModels
                 this.Subscriptions.Remove(vm);
         }
 
-        private void _mqtt_OnMessage(IMosquitto arg1, Message arg2)
+        private void _mqtt_OnMessage(IMosquitto mqtt, Message message)
         {
             // Bound collections must change on the dispatcher thread; BeginInvoke queues the work
             // without blocking the caller.
-            Application.Current.Dispatcher.BeginInvoke(new System.Action(() => this.OnSubscription(arg2)));
+            Application.Current.Dispatcher.BeginInvoke(new System.Action(() => this.OnSubscription(message)));
         }
 
         private void OnSubscription(Message message)
         {
             // Exact string comparison, so a message matched by a wildcard subscription gets its
             // own entry under its concrete topic.
-            var subscription = this.Subscriptions.Cast<SubscriptionViewModel>().Where(sub => sub.Topic == message.Topic).FirstOrDefault();
+            var subscription = this.Subscriptions.Where(sub => sub.Topic == message.Topic).FirstOrDefault();
             if (subscription == null)
             {
                 // Entries created from incoming messages are flagged CanUnsubscribe = false.
