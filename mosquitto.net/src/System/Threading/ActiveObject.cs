@@ -13,7 +13,6 @@ namespace System.Threading
     {
         private readonly BlockingCollection<Task> _blockingCollection = new BlockingCollection<Task>();
         private readonly string _name = string.Empty;
-        private Task _task;
         private readonly ManualResetEventSlim _stopped = new ManualResetEventSlim();
         private TaskFactory _factory = new TaskFactory();
 
@@ -80,7 +79,7 @@ namespace System.Threading
                                 }
                             };
             // An empty task gives the first step an antecedent that has already completed.
-            _task = _factory
+            _factory
                 .StartNew(() => { })
                 .ContinueWith(recursive);
         }
@@ -111,8 +110,8 @@ namespace System.Threading
 
         public void Stop()
         {
-            // The null marker stops processing once the tasks queued before it have run. _task is
-            // only the first step of the chain, so the wait is for the step that takes the marker.
+            // The null marker stops processing once the tasks queued before it have run. The wait is
+            // for the step of the chain that takes the marker.
             Enqueue((Task) null);
             _stopped.Wait();
         }
